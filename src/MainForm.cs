@@ -220,22 +220,22 @@ public sealed class MainForm : Form
             BeginInvoke(() =>
             {
                 try { RelayoutChrome(); LayoutSplit(); }
-                catch (Exception ex) { Program.Log(ex, alsoLocal: false); }
+                catch (Exception ex) { Program.Log(ex, dialog: false); }
             });
         };
         // Each startup step has its own try block, so a failing layout or banner step does not
         // prevent the first scan.
         Shown += async (_, _) =>
         {
-            try { RelayoutChrome(); } catch (Exception ex) { Program.Log(ex, alsoLocal: false); }
-            try { RefreshBanner(); } catch (Exception ex) { Program.Log(ex, alsoLocal: false); }
-            try { await ScanAsync(); } catch (Exception ex) { Program.Log(ex, alsoLocal: false); }
+            try { RelayoutChrome(); } catch (Exception ex) { Program.Log(ex, dialog: false); }
+            try { RefreshBanner(); } catch (Exception ex) { Program.Log(ex, dialog: false); }
+            try { await ScanAsync(); } catch (Exception ex) { Program.Log(ex, dialog: false); }
         };
         // Every 2 s the timer checks for running browsers and rebuilds the banner.
         _runTimer.Tick += (_, _) =>
         {
             try { RefreshBanner(); }
-            catch (Exception ex) { Program.Log(ex, alsoLocal: false); }
+            catch (Exception ex) { Program.Log(ex, dialog: false); }
         };
         _runTimer.Start();
     }
@@ -1417,7 +1417,7 @@ public sealed class MainForm : Form
         catch (Exception ex)
         {
             AppLog.Error(ex, "StartLocalApi");
-            Program.Log(ex, alsoLocal: false);
+            Program.Log(ex, dialog: false);
             _status.Text = "Local Grok API failed to bind 127.0.0.1:17321 — " + ex.Message;
             _status.ForeColor = Theme.Danger;
         }

@@ -49,7 +49,7 @@ internal static class LiveDelete
         int disk = 0;
         try
         {
-            disk = CookieStore.Delete(targets, close: true);
+            disk = CookieStore.Delete(targets, backup: true);
             AppLog.Info($"LiveDelete disk rows={disk}");
         }
         catch (Exception ex)

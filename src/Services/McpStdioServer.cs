@@ -114,7 +114,7 @@ internal static class McpStdioServer
                 {
                     protocolVersion = obj["params"]?["protocolVersion"]?.GetValue<string>() ?? "2024-11-05",
                     capabilities = new { tools = new { } },
-                    serverInfo = new { name = "cookie-cleaner", version = App.Version }
+                    serverInfo = new { name = "cookie-cleaner", version = ArpProduct.ProductVersion }
                 }),
                 "notifications/initialized" => null,
                 "ping" => Ok(id, new { }),
