@@ -212,7 +212,10 @@ public sealed class MainForm : Form
         FormClosing += (_, _) => DetachListView();
         FormClosed += (_, _) => _api?.Dispose();
         AppLog.Info("MainForm constructed");
-        DpiChanged += (_, _) =>
+        // Mono's Form has no DpiChanged: the subscription sits in its own method, so that only this
+        // call fails there and the window still opens.
+        try { WatchDpiChanges(); } catch (TypeLoadException) { }
+        void WatchDpiChanges() => DpiChanged += (_, _) =>
         {
             // After a DPI change the splitter is laid out again from scratch. The work is posted
             // so it runs once the new scaling has been applied.
@@ -518,8 +521,8 @@ public sealed class MainForm : Form
                     continue;
                 }
                 c.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
-                int w = c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.DisplayedCells, true);
-                int hdr = c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.ColumnHeader, true);
+                int w = Math.Max(c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.DisplayedCells, true), MeasuredWidth(c, header: false));
+                int hdr = Math.Max(c.GetPreferredWidth(DataGridViewAutoSizeColumnMode.ColumnHeader, true), MeasuredWidth(c, header: true));
                 // A column is at least its header width plus 8 px and never wider than the
                 // 20-character cap.
                 c.Width = Math.Min(maxCols, Math.Max(hdr + 8, w));
@@ -542,6 +545,25 @@ public sealed class MainForm : Form
         {
             AppLog.Error(ex, "AutosizeColumns");
         }
+    }
+
+    /// <summary>
+    /// Mono's GetPreferredWidth answers about 5 px, so the header and the displayed cells are also
+    /// measured in their fonts, with their padding and room for the sort glyph.
+    /// </summary>
+    private int MeasuredWidth(DataGridViewColumn c, bool header)
+    {
+        if (header)
+        {
+            var style = _grid.ColumnHeadersDefaultCellStyle;
+            return TextRenderer.MeasureText(c.HeaderText, style.Font ?? _grid.Font).Width + style.Padding.Horizontal + 16;
+        }
+        int w = 0;
+        int first = Math.Max(0, _grid.FirstDisplayedScrollingRowIndex);
+        int end = Math.Min(_grid.Rows.Count, first + _grid.DisplayedRowCount(true));
+        for (int r = first; r < end; r++)
+            w = Math.Max(w, TextRenderer.MeasureText(_grid[c.Index, r].FormattedValue?.ToString() ?? "", _grid.Font).Width);
+        return w + _grid.DefaultCellStyle.Padding.Horizontal + 8;
     }
 
     private void PasteSearch()
@@ -620,6 +642,7 @@ public sealed class MainForm : Form
         };
         _grid.DefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = _grid.Font,
             BackColor = Theme.Surface,
             ForeColor = Theme.Text,
             SelectionBackColor = Theme.ChipOn,
@@ -628,6 +651,7 @@ public sealed class MainForm : Form
         };
         _grid.AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle
         {
+            Font = _grid.Font,
             BackColor = Theme.GridAlt,
             ForeColor = Theme.Text,
             SelectionBackColor = Theme.ChipOn,

@@ -1,0 +1,50 @@
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace CookieCleaner.Tests;
+
+public sealed class WindowTests
+{
+    [Fact]
+    public void WindowScansOnItsOwnAndListsSitesAndCookies()
+    {
+        using var home = new Profiles()
+            .WithChrome((".github.com", "_gh_sess", Profiles.Future), ("example.com", "pref", 0))
+            .WithFirefox((".mozilla.org", "sid", 4102444800));
+        T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+        string[] sites = [], hosts = [];
+        int hostWidth = 0;
+        Exception? failure = null;
+
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                ApplicationConfiguration.Initialize();
+                var form = new MainForm();
+                var poll = new System.Windows.Forms.Timer { Interval = 200 };
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                poll.Tick += (_, _) =>
+                {
+                    var grid = Field<DataGridView>(form, "_grid");
+                    if (grid.Rows.Count < 3 && DateTime.UtcNow < deadline) return;
+                    poll.Stop();
+                    sites = Field<ListView>(form, "_domains").Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+                    hosts = grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[3].FormattedValue?.ToString() ?? "").ToArray();
+                    hostWidth = grid.Columns[3].Width;
+                    form.Close();
+                };
+                form.Shown += (_, _) => poll.Start();
+                Application.Run(form);
+            }
+            catch (Exception ex) { failure = ex; }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(60_000));
+        Assert.Null(failure);
+        Assert.Equal(["example.com", "github.com", "mozilla.org"], sites.OrderBy(s => s));
+        Assert.Equal([".github.com", ".mozilla.org", "example.com"], hosts.OrderBy(s => s));
+        Assert.True(hostWidth > 60, "the Host column was autosized to " + hostWidth + " px");
+    }
+}
