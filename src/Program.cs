@@ -56,6 +56,12 @@ static class Program
                 return;
             }
 
+            if (Array.Exists(args, a => string.Equals(a.Trim().TrimStart('-', '/'), "install", StringComparison.OrdinalIgnoreCase)))
+            {
+                Environment.ExitCode = Install();
+                return;
+            }
+
             // Detaches any inherited console for the scan and GUI paths; a failure is harmless and
             // ignored.
             try { FreeConsole(); } catch { }
@@ -99,6 +105,37 @@ static class Program
     static bool IsUninstall(string[] args) =>
         Array.Exists(args, a => string.Equals(a.Trim().TrimStart('-', '/'), "uninstall", StringComparison.OrdinalIgnoreCase)
                              || string.Equals(a.Trim().TrimStart('-', '/'), "remove", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Copies the files beside the running exe into the install folder, unless it already runs
+    /// from there, and registers the app for uninstall. Returns 0, or 1603 on failure as uninstall
+    /// does.
+    /// </summary>
+    static int Install()
+    {
+        try
+        {
+            var from = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
+            var to = Path.GetFullPath(ArpProduct.InstallDir);
+            if (!string.Equals(from, to, StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
+                {
+                    var dest = Path.Combine(to, file.Substring(from.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.Copy(file, dest, overwrite: true);
+                }
+            }
+            ArpProduct.WriteArp(to, ArpProduct.InstallExe);
+            AppLog.Info("installed " + ArpProduct.ProductVersion + " to " + to);
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error(ex, "install");
+            return 1603;
+        }
+    }
 
     /// <summary>
     /// The "S" and "s" checks are the same under OrdinalIgnoreCase; any one match turns on silent

@@ -80,6 +80,26 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void InstallRegistersAndSilentUninstallRemovesEverything()
+    {
+        using var home = new Profiles();
+        var dir = Path.Combine(home.Home, ".local", "share", "Programs", "CookieCleaner");
+        var key = Path.Combine(home.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "cookiecleaner");
+        Assert.Equal(0, home.Run("/INSTALL").Code);
+        Assert.True(File.Exists(Path.Combine(dir, "CookieCleaner.exe")));
+        Assert.True(File.Exists(Path.Combine(dir, "docs", "privacy.html")));
+        var values = File.ReadAllText(Path.Combine(key, "values.xml"));
+        Assert.Contains("1.0.2", values);
+        Assert.Contains(System.Security.SecurityElement.Escape($"\"{dir}/CookieCleaner.exe\" --uninstall --silent"), values);
+
+        Assert.Equal(0, home.Run("--uninstall --silent").Code);
+        Assert.False(Directory.Exists(key));
+        for (var i = 0; i < 50 && Directory.Exists(dir); i++) Thread.Sleep(200);
+        Assert.False(Directory.Exists(dir));
+        Assert.Equal(0, home.Run("--uninstall --silent").Code);
+    }
+
+    [Fact]
     public void LocalApiNeedsItsTokenAndServesEveryRoute()
     {
         using var home = new Profiles().WithChrome((".github.com", "_gh_sess", Profiles.Future), ("github.com", "old", Profiles.Past));

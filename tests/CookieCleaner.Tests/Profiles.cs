@@ -66,7 +66,10 @@ internal sealed class Profiles : IDisposable
         return names;
     }
 
-    /// <summary>Runs the built program under Mono as a user would, with this folder as the user's home.</summary>
+    /// <summary>
+    /// Runs the built program under Mono as a user would, with this folder as the user's home and
+    /// stubs/ (the stand-in for cmd.exe) on PATH.
+    /// </summary>
     public (int Code, string Out) Run(string args, string input = "")
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CookieCleaner.exe");
@@ -78,6 +81,9 @@ internal sealed class Profiles : IDisposable
         };
         psi.EnvironmentVariables["HOME"] = Home;
         psi.EnvironmentVariables["USERPROFILE"] = Home;
+        var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
+        psi.EnvironmentVariables["PATH"] = Path.Combine(root.FullName, "stubs") + Path.PathSeparator + psi.EnvironmentVariables["PATH"];
         using var p = Process.Start(psi)!;
         p.StandardInput.Write(input);
         p.StandardInput.Close();
