@@ -1383,8 +1383,10 @@ public sealed class MainForm : Form
     {
         var running = BrowserProcess.RunningKinds();
         // The buttons are recreated on every refresh, one per running browser, so the list tracks
-        // processes that start or exit.
+        // processes that start or exit. The old buttons are disposed with their own fonts.
+        var old = _bannerButtons.Controls.Cast<Control>().ToList();
         _bannerButtons.Controls.Clear();
+        foreach (var c in old) { var font = c.Font; c.Dispose(); font.Dispose(); }
         if (running.Count == 0)
         {
             _banner.Visible = false;

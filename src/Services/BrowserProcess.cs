@@ -11,8 +11,14 @@ namespace CookieCleaner.Services;
 /// </summary>
 static class BrowserProcess
 {
-    public static bool IsRunning(BrowserKind kind) =>
-        GetMainProcesses(kind).Any();
+    public static bool IsRunning(BrowserKind kind)
+    {
+        // Each poll makes new Process objects; they are disposed at once so their handles go.
+        var procs = GetMainProcesses(kind).ToList();
+        foreach (var p in procs)
+            p.Dispose();
+        return procs.Count > 0;
+    }
 
     public static IReadOnlyList<BrowserKind> RunningKinds() =>
         new[] { BrowserKind.Chrome, BrowserKind.Edge, BrowserKind.Firefox }
@@ -36,6 +42,7 @@ static class BrowserProcess
                     p.CloseMainWindow();
             }
             catch { }
+            p.Dispose();
         }
 
         var deadline = DateTime.UtcNow.AddSeconds(8);

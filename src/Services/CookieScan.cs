@@ -126,7 +126,8 @@ internal static class CookieScan
         bool edge,
         bool firefox)
     {
-        var running = BrowserProcess.RunningKinds();
+        // Only the scanned browsers count: one that runs but was not scanned explains nothing here.
+        var running = BrowserProcess.RunningKinds().Where(k => profiles.Any(p => p.Kind == k)).ToList();
         var lockedBrowsers = profiles.Where(p => p.Locked)
             .Select(p => p.Kind.ToString())
             .Distinct()
@@ -166,8 +167,8 @@ internal static class CookieScan
                    "Cookie Cleaner looks in your real AppData folders (not a Store sandbox).";
         }
 
-        // Also fires when no profile was flagged locked but some browser is running and every
-        // profile has a database with zero cookies.
+        // Also fires when no profile was flagged locked but some scanned browser is running and
+        // every profile has a database with zero cookies.
         if (lockedBrowsers.Count > 0
             || (running.Count > 0 && profiles.All(p => p.Cookies == 0 && p.DbExists)))
         {

@@ -546,9 +546,10 @@ internal static class CookieStore
         try
         {
             var dir = new DirectoryInfo(BackupRoot);
-            // Newest files by creation time are kept; only *.sqlite files are counted.
+            // Newest files by creation time are kept; only *.sqlite files are counted, and a pruned
+            // backup takes its -wal and -journal copies with it.
             foreach (var old in dir.GetFiles("*.sqlite").OrderByDescending(f => f.CreationTimeUtc).Skip(keep))
-                try { old.Delete(); } catch { /* keep backup if pruning fails */ }
+                try { old.Delete(); TryDelete(old.FullName + "-wal"); TryDelete(old.FullName + "-journal"); } catch { /* keep backup if pruning fails */ }
         }
         catch { /* Backups retention is best effort. */ }
     }

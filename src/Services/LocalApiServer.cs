@@ -77,7 +77,7 @@ internal sealed class LocalApiServer : IDisposable
     private async Task Handle(TcpClient client)
     {
         // Read and write block for at most 8 seconds, so a stalled client cannot hold a handler
-        // forever.
+        // forever; async reads ignore ReceiveTimeout, so ReadRequest waits that long itself.
         using var _ = client;
         client.ReceiveTimeout = 8000;
         client.SendTimeout = 8000;
@@ -236,7 +236,7 @@ internal sealed class LocalApiServer : IDisposable
         // MiB yields null, which becomes a 400.
         while (headerEnd < 0)
         {
-            int n = await stream.ReadAsync(tmp);
+            int n = await stream.ReadAsync(tmp).AsTask().WaitAsync(TimeSpan.FromMilliseconds(stream.ReadTimeout));
             if (n <= 0) return null;
             buf.Write(tmp, 0, n);
             // The whole buffer is searched again after every read, so the cost grows with header
@@ -270,7 +270,7 @@ internal sealed class LocalApiServer : IDisposable
         int bodyStart = headerEnd + 4;
         while (raw.Length < bodyStart + contentLen)
         {
-            int n = await stream.ReadAsync(tmp);
+            int n = await stream.ReadAsync(tmp).AsTask().WaitAsync(TimeSpan.FromMilliseconds(stream.ReadTimeout));
             // If the peer closes early, the body is whatever arrived, clamped below to the bytes
             // actually read.
             if (n <= 0) break;

@@ -14,6 +14,10 @@ public sealed class WindowTests
         T Field<T>(MainForm form, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
         string[] sites = [], hosts = [];
         int hostWidth = 0;
+        bool oldBannerButtonDisposed = false;
+        // A process named chrome stands for a running browser, so the banner shows a Close button.
+        File.Copy("/bin/sleep", Path.Combine(home.Home, "chrome"));
+        using var chrome = System.Diagnostics.Process.Start(Path.Combine(home.Home, "chrome"), "60")!;
         Exception? failure = null;
 
         var ui = new Thread(() =>
@@ -32,6 +36,10 @@ public sealed class WindowTests
                     sites = Field<ListView>(form, "_domains").Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
                     hosts = grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[3].FormattedValue?.ToString() ?? "").ToArray();
                     hostWidth = grid.Columns[3].Width;
+                    var refreshBanner = typeof(MainForm).GetMethod("RefreshBanner", BindingFlags.NonPublic | BindingFlags.Instance)!;
+                    var oldButton = Field<FlowLayoutPanel>(form, "_bannerButtons").Controls[0];
+                    refreshBanner.Invoke(form, null);
+                    oldBannerButtonDisposed = oldButton.IsDisposed;
                     form.Close();
                 };
                 form.Shown += (_, _) => poll.Start();
@@ -41,10 +49,13 @@ public sealed class WindowTests
         });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
-        Assert.True(ui.Join(60_000));
+        var finished = ui.Join(60_000);
+        chrome.Kill();
+        Assert.True(finished);
         Assert.Null(failure);
         Assert.Equal(["example.com", "github.com", "mozilla.org"], sites.OrderBy(s => s));
         Assert.Equal([".github.com", ".mozilla.org", "example.com"], hosts.OrderBy(s => s));
         Assert.True(hostWidth > 60, "the Host column was autosized to " + hostWidth + " px");
+        Assert.True(oldBannerButtonDisposed, "a banner refresh left the old Close button undisposed");
     }
 }
