@@ -53,7 +53,7 @@ internal static class ArpProduct
         using var key = Registry.CurrentUser.CreateSubKey(UninstallSubKey, writable: true)
             ?? throw new InvalidOperationException("Could not create Add or Remove Programs uninstall key.");
 
-        var asm = Assembly.GetEntryAssembly()?.GetName().Version;
+        var version = Assembly.GetEntryAssembly()?.GetName().Version;
         key.SetValue("DisplayName", DisplayName, RegistryValueKind.String);
         key.SetValue("Publisher", Publisher, RegistryValueKind.String);
         key.SetValue("DisplayVersion", ProductVersion, RegistryValueKind.String);
@@ -70,8 +70,8 @@ internal static class ArpProduct
         key.SetValue("EstimatedSize", EstimateSizeKb(installDir), RegistryValueKind.DWord);
         // InstallDate uses the yyyyMMdd form the installed-apps list reads.
         key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
-        key.SetValue("VersionMajor", asm?.Major ?? 1, RegistryValueKind.DWord);
-        key.SetValue("VersionMinor", asm?.Minor ?? 0, RegistryValueKind.DWord);
+        key.SetValue("VersionMajor", version?.Major ?? 1, RegistryValueKind.DWord);
+        key.SetValue("VersionMinor", version?.Minor ?? 0, RegistryValueKind.DWord);
         key.SetValue("Comments", "Delete specific cookies in Chrome, Firefox, and Edge.", RegistryValueKind.String);
     }
 

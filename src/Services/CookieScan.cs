@@ -133,9 +133,9 @@ internal static class CookieScan
             .Distinct()
             .ToList();
 
-        // Despite the name, this lists every profile, since the explanation is only built when all
-        // of them yielded nothing.
-        var profilesWithEmptyDb = profiles
+        // Every profile is named, since the explanation is only built when all of them yielded
+        // nothing.
+        var profileNames = profiles
             .Select(p => $"{p.Kind} / {p.Name}")
             .ToList();
 
@@ -183,11 +183,11 @@ internal static class CookieScan
 
         if (profiles.Any(p => p.DbExists))
         {
-            return $"Found {string.Join(", ", profilesWithEmptyDb)} but the cookie database is empty. " +
+            return $"Found {string.Join(", ", profileNames)} but the cookie database is empty. " +
                    "Visit a website in that browser so it writes cookies, close the browser, then Scan cookies again.";
         }
 
-        return $"Found {string.Join(", ", profilesWithEmptyDb)} but no Cookies file exists yet. " +
+        return $"Found {string.Join(", ", profileNames)} but no Cookies file exists yet. " +
                "Open the browser, visit a site, close it, then click Scan cookies.";
     }
 }

@@ -325,7 +325,7 @@ internal static class CookieStore
         var columns = ColumnNames(conn, "moz_cookies");
         if (columns.Count == 0) return [];
         // Uses id when present, otherwise SQLite's implicit rowid.
-        var hasRowid = columns.Contains("id") ? "id" : "rowid";
+        var rowIdColumn = columns.Contains("id") ? "id" : "rowid";
         var hasSameSite = columns.Contains("sameSite") || columns.Contains("samesite");
         // Column lookup is case-insensitive, so this chooses the spelling to put in SQL when
         // either exists.
@@ -333,7 +333,7 @@ internal static class CookieStore
         var hasOriginAttrs = columns.Contains("originAttributes");
 
         var sql = $"""
-            SELECT {hasRowid} AS rid,
+            SELECT {rowIdColumn} AS rid,
                    host,
                    name,
                    path,
