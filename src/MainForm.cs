@@ -605,12 +605,9 @@ public sealed class MainForm : Form
         {
             foreach (var item in recent)
             {
-                // The item is copied into a local so that each menu entry's handler gets its own
-                // search text.
-                var captured = item;
-                _searchMenu.Items.Add(captured, null, (_, _) =>
+                _searchMenu.Items.Add(item, null, (_, _) =>
                 {
-                    _search.Text = captured;
+                    _search.Text = item;
                     _search.Focus();
                     _search.SelectionStart = _search.Text.Length;
                 });
@@ -1096,7 +1093,7 @@ public sealed class MainForm : Form
             // the status line.
             if (_all.Count == 0 && _lastScan != null && !string.IsNullOrWhiteSpace(_lastScan.EmptyExplanation))
             {
-                _status.Text = _lastScan.EmptyExplanation!;
+                _status.Text = _lastScan.EmptyExplanation;
                 _status.ForeColor = Theme.Danger;
                 return;
             }
@@ -1404,14 +1401,12 @@ public sealed class MainForm : Form
             b.Padding = new Padding(8, 2, 8, 4);
             b.Margin = new Padding(6, 4, 6, 6);
             b.TextAlign = ContentAlignment.MiddleCenter;
-            var captured = kind;
             b.Click += (_, _) =>
             {
-                var r = BrowserProcess.Close(captured);
-                _status.Text = r;
+                _status.Text = BrowserProcess.Close(kind);
                 // The colour reflects whether the browser is still running after the close
                 // attempt, whatever the returned message says.
-                _status.ForeColor = BrowserProcess.IsRunning(captured) ? Theme.Danger : Theme.Ok;
+                _status.ForeColor = BrowserProcess.IsRunning(kind) ? Theme.Danger : Theme.Ok;
                 RefreshBanner();
             };
             _bannerButtons.Controls.Add(b);
