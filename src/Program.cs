@@ -138,12 +138,10 @@ static class Program
     }
 
     /// <summary>
-    /// The "S" and "s" checks are the same under OrdinalIgnoreCase; any one match turns on silent
-    /// mode.
+    /// Any one match, in any case, turns on silent mode.
     /// </summary>
     static bool IsSilent(string[] args) =>
         Array.Exists(args, a => string.Equals(a.Trim().TrimStart('-', '/'), "S", StringComparison.OrdinalIgnoreCase)
-                             || string.Equals(a.Trim().TrimStart('-', '/'), "s", StringComparison.OrdinalIgnoreCase)
                              || string.Equals(a.Trim().TrimStart('-', '/'), "silent", StringComparison.OrdinalIgnoreCase)
                              || string.Equals(a.Trim().TrimStart('-', '/'), "quiet", StringComparison.OrdinalIgnoreCase)
                              || string.Equals(a.Trim().TrimStart('-', '/'), "q", StringComparison.OrdinalIgnoreCase));

@@ -113,7 +113,7 @@ internal sealed class LocalApiServer : IDisposable
 
             if (!Authorized(req))
             {
-                Activity?.Invoke($"API 401 (bad or missing token)");
+                Activity?.Invoke("API 401 (bad or missing token)");
                 await Write(stream, 401, """{"ok":false,"error":"unauthorized"}""").ConfigureAwait(false);
                 return;
             }

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CookieCleaner.Models;
-using N = System.Text.Json.Nodes;
 
 namespace CookieCleaner.Services;
 
@@ -274,8 +273,8 @@ internal static class McpStdioServer
     private static object? Unwrap(JsonNode? id) => id switch
     {
         null => null,
-        N.JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
-        N.JsonValue v when v.GetValueKind() == JsonValueKind.Number => v.GetValue<long>(),
+        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
+        JsonValue v when v.GetValueKind() == JsonValueKind.Number => v.GetValue<long>(),
         _ => null
     };
 
