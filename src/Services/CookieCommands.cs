@@ -4,7 +4,7 @@ namespace CookieCleaner.Services;
 
 internal static class CookieCommands
 {
-    public const int DefaultPort = 17321;
+    public const int DefaultPort = LocalApiServer.Port;
 
     public static StatusDto Status()
     {
