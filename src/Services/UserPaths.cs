@@ -67,8 +67,7 @@ internal static class UserPaths
         if (!string.IsNullOrWhiteSpace(sf))
             return sf;
 
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return local;
+        return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
     }
 
     public static string? Unvirtualize(string? path) => UnvirtualizeCore(path, roaming: false);
